@@ -318,7 +318,7 @@ namespace SimHitran_IPC
                 // These defaults stand in for target info when there is no connection; the array
                 // is empty, so callers must not index into it.
                 if (m_IPCObj == null)
-                    return new TTargetInfo(1024, 0, 1.0, false, new double[] { }, Proto.SensorTypes.NotSet);
+                    return new TTargetInfo(1024, 0, 1.0, false, new double[] { }, Proto.SensorTypes.SENSOR_SINGLE_unknown);
 
                 return m_IPCObj.IPC_TargetInfo;
                     

@@ -47,6 +47,9 @@ namespace velteVia {
         public bool IsLegacy { get { return m_isLegacy; } }
     }
 
+    // Quelle eines Umgebungswerts: fester (manueller) Wert oder Messwert des Gebers
+    public enum selector { isfixed, isgauge }
+
     // EventArgs class for Environmental change notification
     public class EnvEventArgs : EventArgs {
         private double m_path_length_mm;

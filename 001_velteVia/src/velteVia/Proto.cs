@@ -2553,6 +2553,10 @@ namespace velteVia
             SENSOR_SINGLE_NH3_ppm = 0x0E,   // single NH3 sensor in ppm
             SENSOR_SINGLE_NH3_percent = 0x0F,   // single NH3 sensor in percent
             SENSOR_G1_IS_CALGAS = 0x40,     // G1 is a Calgas Cell
+            SENSOR_TRIPLE_CO_G2 = 0x42,     // G1 = Calgas, W1 = CO, G2
+            SENSOR_TRIPLE_H2S_G2 = 0x48,    // G1 = Calgas, W1 = H2S, G2
+            SENSOR_TRIPLE_HCL_G2 = 0x4A,    // G1 = Calgas, W1 = HCl, G2
+            SENSOR_TRIPLE_HCL_PEW = 0x4B,   // G1 = Calgas, W1 = HCl, G2 (PEW)
             SENSOR_DUAL_CHANNEL = 0x80,     // dual channel sensor
             SENSOR_DUAL_CO_CO2 = 0x81,      // W1 = CO, W2 = CO2, both in ppm
             SENSOR_DUAL_HCN_NH3 = 0x82,      // W1 = HCN, W2 = NH3, both ppm

@@ -19,6 +19,12 @@ namespace velteVia
 {
    #region Type-Library-Interface
 
+    // Rückruf-Schnittstelle des Clients: der Server meldet neue Spektrumparameter
+    public interface IRemote
+    {
+        int IPC_DataCallBack();
+    }
+
     // grosser Datencluster
     [Serializable]
     public struct TTargetInfo
@@ -196,7 +202,7 @@ namespace velteVia
             }
         }
 
-        public int IPC_SendSpectrum(double[] arrDbl_X, double[] arrDbl_Y, double dblPressure, double dblTemperature, double dblPathLength, double dblNSL, double[] dblGases, int source)
+        public int IPC_SendSpectrum(double[] arrDbl_X, double[] arrDbl_Y, double dblPressure, double dblTemperature, double dblPathLength, double dblNSL, double[] dblGases, int source = 0)
         {
             // If source>0 then AFT Server is Active and Dispatching Data 
             // So writer requesting server is background process; and won't interfere  
