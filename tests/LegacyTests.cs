@@ -40,6 +40,14 @@ public class LegacyTests
             Assert.Equal("O2", env.GasName);
             Assert.Equal(250f, env.ResultParam.gas_ppm);
             Assert.Equal(26.5f, env.ResultParam.Temperature_C);
+
+            // a legacy analyzer does not answer writes: the value is read back instead
+            float ratio = 0.8f;
+            Assert.True(fx.Dev.SetTDLParam_float("TRS_weight", ref ratio, false));
+            Assert.Equal(0.8f, ratio);
+            byte pSel, tSel; float p1, p2, t1, t2;
+            Assert.False(fx.Dev.Set_ExternalMapping(1, 900f, 1100f, 0, 10f, 90f));
+            Assert.False(fx.Dev.Get_ExternalMapping(out pSel, out p1, out p2, out tSel, out t1, out t2));
         }
         finally
         {

@@ -141,7 +141,7 @@ namespace velteVia
             if (IsConnected())
             {
                 // The channel is changed only in the local copy of the target info, and only while
-                // connected.
+                // connected; it is kept when the target info is refreshed.
                 m_targetInfo.eActiveChannel = value;
             }
         }
@@ -1601,7 +1601,8 @@ namespace velteVia
                 {
                     if (m_IsConnected)
                     {
-
+                        // the calibration channel is chosen by the host, not reported by the device
+                        info.eActiveChannel = m_targetInfo.eActiveChannel;
                         m_targetInfo = info;
 
                         bool send_data_request_info_ok = m_detThread.EnqueuePacket(Proto.BuildDataRequest(m_IsLegacyConnect), fromEP);
