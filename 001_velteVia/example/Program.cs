@@ -28,6 +28,14 @@ class Program
             string gas1, gas2;
             Proto.SensorTypes type = s_dev.GetSensorType(out gas1, out gas2);
             Console.WriteLine("sensor type {0}: {1}, {2}", type, gas1, gas2);
+
+            // die AFT-Achse des Analysators steht danach auch dem Simulator zur Verfügung
+            uint version, samples;
+            double start_wz, end_wz;
+            bool valid;
+            double[] axis;
+            if (s_dev.supports_aft && s_dev.GetAftInfo(out version, out samples, out start_wz, out end_wz, out valid, out axis))
+                Console.WriteLine("AFT info: version 0x{0:X8}, {1} samples, {2} .. {3} cm-1", version, samples, start_wz, end_wz);
         }
         while (DateTime.Now < end) Thread.Sleep(100);
 

@@ -68,10 +68,12 @@ namespace SimHitran_IPC
         /// <returns>true on success (port exists)</returns>
         public bool IPC_Channel_Exists()
         {
-            // Named pipes are listed as files under the pipe root, so this detects the host's IPC
-            // server without connecting; Contains matches any pipe whose name starts with the base
-            // name.
-            bool bCh = Directory.GetFiles(@"\\.\pipe\").Any(path => path.Contains(@"\\.\pipe\" + STR_IPC_BASE));
+            // On Windows named pipes are listed as files under the pipe root, so this detects the
+            // host's IPC server without connecting; Contains matches any pipe whose name starts with
+            // the base name. Elsewhere (Mono) the channel is a socket file in the temp folder.
+            bool bCh = (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                ? Directory.GetFiles(@"\\.\pipe\").Any(path => path.Contains(@"\\.\pipe\" + STR_IPC_BASE))
+                : File.Exists(Path.Combine(Path.GetTempPath(), STR_IPC_BASE));
             try
             {
                 // The result of the pipe check is not used to guard this call, so it runs even
@@ -113,13 +115,15 @@ namespace SimHitran_IPC
             if (m_CallBack == null & m_cbNewDataCallBack != null)
             {
                 // install callback
-                m_CallBack = new IPC_CallBack();
+                IPC_CallBack callBack = new IPC_CallBack();
                 // store the application callback pointer at our side                
                 IPC_Data.newDataCallBack = m_cbNewDataCallBack;
                 
-                // send our m_CallBack object to mtControl in order to allow for the control
-                // software to call back when a new data set is available.
-                rtnVal = m_IPCObj.IPC_RegisterDataCallBack(m_CallBack);
+                // send our callback object to mtControl in order to allow for the control
+                // software to call back when a new data set is available; m_CallBack is set
+                // only once the registration went through.
+                rtnVal = m_IPCObj.IPC_RegisterDataCallBack(callBack);
+                m_CallBack = callBack;
             }
             
             return rtnVal;

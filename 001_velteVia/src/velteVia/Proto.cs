@@ -36,9 +36,8 @@ namespace velteVia
         }
         private static void ReverseEndianessInPlace(ref double[] dblData)
         {
-            // The caller's array is changed in place. TFIO_AFT_UpdateSpectrum depends on this
-            // before it block-copies the raw bytes, which also means the arrays passed to it come
-            // back byte-swapped.
+            // The array is changed in place. TFIO_AFT_UpdateSpectrum swaps copies of the
+            // caller's arrays this way before it block-copies the raw bytes.
             for (int ii = 0; ii < dblData.Length; ii++)
             {
                 byte[] converter = BitConverter.GetBytes(dblData[ii]);
@@ -2453,12 +2452,14 @@ namespace velteVia
                 m_buffer = m_buffer.Concat(TFIO_Float64.IntoTFIO(fOPL_cm)).ToArray<byte>();
                 m_buffer = m_buffer.Concat(TFIO_Int32.IntoTFIO((Int32)e_gas_flags)).ToArray<byte>();
 
-                // This reverses the caller's array in place. transmission_vector_y must be at
-                // least nVectorSize long, otherwise BlockCopy throws.
+                // Copies are reversed, the caller's arrays stay as they are. transmission_vector_y
+                // must be at least nVectorSize long, otherwise BlockCopy throws.
+                transmission_vector_x = (double[])transmission_vector_x.Clone();
                 ReverseEndianessInPlace(ref transmission_vector_x);
                 Buffer.BlockCopy(transmission_vector_x, 0, m_dblBuffer, 0, (nVectorSize << 3));
                 m_buffer = m_buffer.Concat(m_dblBuffer).ToArray<byte>();
 
+                transmission_vector_y = (double[])transmission_vector_y.Clone();
                 ReverseEndianessInPlace(ref transmission_vector_y);
                 // m_dblBuffer is reused. Concat has already materialized the x bytes, so
                 // overwriting the buffer here does not affect them.
