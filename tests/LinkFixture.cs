@@ -19,6 +19,7 @@ public class LinkFixture : IDisposable
     string m_args;
     readonly List<string> m_lines = new List<string>();
     bool m_connected, m_linkLegacy;
+    DateTime m_started;
 
     public LinkFixture()
     {
@@ -38,6 +39,8 @@ public class LinkFixture : IDisposable
         Dev.AcceptLegacyConnect = legacy;
         if (m_standIn == null || m_args != args) StartStandIn(args);
         Assert.True(WaitFor(() => m_connected && Dev.IsConnected() && m_linkLegacy == legacy, 40), "no link to the stand-in " + args);
+        // the host has taken this stand-in's info packet
+        Assert.True(WaitFor(() => Array.Exists(Dev.GetTargetInfoList(), i => i.LastContact > m_started), 10));
     }
 
     public void StartStandIn(string args)
@@ -48,6 +51,7 @@ public class LinkFixture : IDisposable
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         m_standIn = Process.Start(psi);
+        m_started = DateTime.Now;
         m_args = args;
         m_standIn.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) m_lines.Add(e.Data); };
         m_standIn.BeginOutputReadLine();

@@ -23,7 +23,7 @@ public class LinkTests
             fx.StopStandIn();
             DateTime stopped = DateTime.Now;
             Assert.True(LinkFixture.WaitFor(() => down != null, 15));
-            Assert.InRange((DateTime.Now - stopped).TotalSeconds, 8.5, 15);
+            Assert.InRange((DateTime.Now - stopped).TotalSeconds, 7.5, 15);   // data come every 2 s
             Assert.False(fx.Dev.IsConnected());
 
             // another preselected address keeps the stand-in from connecting; it is still listed
