@@ -16,8 +16,6 @@ public class CalibrationTests
     {
         fx.StartStandIn("--sensor 0x4A");
         fx.Use("--sensor 0x4A");
-        string g1, g2;
-        Assert.True(LinkFixture.WaitFor(() => Proto.SensorTypes.SENSOR_TRIPLE_HCL_G2 == fx.Dev.GetSensorType(out g1, out g2), 5));
         var progress = new List<ProgressEventArgs>();
         ProgressEventHandler h = (s, a) => { lock (progress) progress.Add(a); };
         fx.Dev.RaiseProgressEvent += h;

@@ -44,7 +44,7 @@ namespace AnalyzerStandIn
         public int m_pos;
         public Reader(byte[] b, int pos) { m_b = b; m_pos = pos; }
         public int I32() { int v = (m_b[m_pos] << 24) | (m_b[m_pos + 1] << 16) | (m_b[m_pos + 2] << 8) | m_b[m_pos + 3]; m_pos += 4; return v; }
-        public float F32() { return (float)BitConverter.ToSingle(Take(4), 0); }
+        public float F32() { return BitConverter.ToSingle(Take(4), 0); }
         public double F64() { return BitConverter.ToDouble(Take(8), 0); }
         public byte[] Bytes() { int n = I32(); byte[] r = new byte[n]; Array.Copy(m_b, m_pos, r, 0, n); m_pos += n; return r; }
         public string Str() { return Encoding.ASCII.GetString(Bytes()).TrimEnd('\0'); }
