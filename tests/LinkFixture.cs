@@ -74,6 +74,15 @@ public class LinkFixture : IDisposable
         return found;
     }
 
+    // puts the stand-in's path length back to 250 mm and waits until the host has read it again
+    public void RestorePathLength()
+    {
+        float mm = 250f;
+        Dev.SetPathLength(ref mm, false);
+        double path = 0, t, p; selector sp, st; uint status;
+        WaitFor(() => Dev.GetEnvironmentSettings(out path, out t, out p, out sp, out st, out status) && path == 250, 8);
+    }
+
     public void ForgetLines() { lock (m_lines) m_lines.Clear(); }
 
     public static bool WaitFor(Func<bool> condition, double seconds)

@@ -94,10 +94,7 @@ public class LiveDataTests
         finally
         {
             fx.Dev.RaiseConfigurationIdEvent -= h1; fx.Dev.RaiseEnvironment2Event -= h2;
-            length = 25f;
-            fx.Dev.SetTDLParam_float("O-Laenge [cm]", ref length, false);
-            double path = 0, t, p; selector sp, st; uint status;
-            LinkFixture.WaitFor(() => fx.Dev.GetEnvironmentSettings(out path, out t, out p, out sp, out st, out status) && path == 250, 8);
+            fx.RestorePathLength();
         }
     }
 

@@ -53,10 +53,7 @@ public class ParameterTests
         }
         finally
         {
-            mm = 250f;
-            fx.Dev.SetPathLength(ref mm, true);
-            double path = 0, t, p; selector sp, st; uint status;
-            LinkFixture.WaitFor(() => fx.Dev.GetEnvironmentSettings(out path, out t, out p, out sp, out st, out status) && path == 250, 8);
+            fx.RestorePathLength();
         }
     }
 
