@@ -70,6 +70,7 @@ public class AftTests
         Assert.Contains("target: 64 samples, 6380 .. 6380.315 cm-1, valid True, axis 64 points, sensor SENSOR_SINGLE_CO_ppm", output);
         uint counter = uint.Parse(output.Split('\n').Single(l => l.StartsWith("raw data counter:")).Substring(17));
         Assert.True(counter > 0);
+        Assert.Contains("IPC_Exit: 0", output);
         Assert.False(fx.Dev.SetNewSpektrumParameter(22.5, 990, 30, 0.25, new double[] { 120 }));   // client gone
     }
 
@@ -103,7 +104,13 @@ public class AftTests
         Assert.Equal(6380.315, end, 9);
         Assert.Equal(64, axis.Length);
         Assert.Equal(6380.005, axis[1], 9);
+
+        // a reply with padding after its axis: the whole doubles are read, the rest is left
+        byte[] reply = new byte[Proto.TFIO_Header.Length + 25].Concat(Be(6380.0)).Concat(Be(6380.5)).Concat(new byte[3]).ToArray();
+        Assert.Equal(new double[] { 6380.0, 6380.5 }, new Proto.TFIO_AFT_ReadResponse(ref reply, Proto.TFIO_Header.Length).x_axis_wz);
     }
+
+    static byte[] Be(double v) { return BitConverter.GetBytes(v).Reverse().ToArray(); }
 
     [Fact]
     public void SpectrumReachesAnalyzerIntactTwiceAndOffSwitchesItOff()

@@ -193,8 +193,8 @@ namespace SimHitran_IPC
         public int IPC_Exit()
         {
             // 0 when nothing was connected or everything succeeded; -1 when unregistering the
-            // callback or the channel failed, -2 when disconnecting the proxy failed, with -2
-            // overriding -1.
+            // callback or the channel failed, -2 when disconnecting a local object failed, with
+            // -2 overriding -1.
             int iErr = 0;
 
             if (m_IPCObj != null)
@@ -203,17 +203,21 @@ namespace SimHitran_IPC
                 // the host needs the channel to reach back into this process.
                 try
                 {
-                    // unregister callback at remote end
-                    m_IPCObj.IPC_RegisterDataCallBack(null);
-                    // Clearing the local reference lets a later IPC_AssignCallback create and
-                    // register a fresh callback object.
-                    m_CallBack = null;
+                    try
+                    {
+                        // unregister callback at remote end
+                        m_IPCObj.IPC_RegisterDataCallBack(null);
+                    }
+                    finally
+                    {
+                        // Clearing the local reference lets a later IPC_AssignCallback create and
+                        // register a fresh callback object.
+                        m_CallBack = null;
 
-                    // remove the channel
-                    ChannelServices.UnregisterChannel(m_icpCh);
-                    // If the remote call above throws, these lines are skipped and the channel
-                    // stays registered.
-                    m_icpCh = null;
+                        // remove the channel, also when the host is gone and the call above threw
+                        ChannelServices.UnregisterChannel(m_icpCh);
+                        m_icpCh = null;
+                    }
                 }
                 catch (Exception)
                 {
@@ -222,8 +226,9 @@ namespace SimHitran_IPC
                 try
                 {
                     // Runs even when the first block failed, so the proxy reference is still
-                    // released.
-                    RemotingServices.Disconnect(m_IPCObj);
+                    // released. Only a local object can be disconnected; a proxy is just dropped.
+                    if (!RemotingServices.IsTransparentProxy(m_IPCObj))
+                        RemotingServices.Disconnect(m_IPCObj);
                     m_IPCObj = null;
                 }
                 catch (Exception)

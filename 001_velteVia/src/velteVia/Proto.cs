@@ -823,7 +823,7 @@ namespace velteVia
                 m_head.u32Cookie = (UInt32)IPAddress.HostToNetworkOrder((Int32)cookie);
                 m_head.u32LoadSize = (UInt32)IPAddress.HostToNetworkOrder(0);   // usually nothing added after header
                 // Seconds since 1970 UTC, truncated to 32 bits.
-                m_head.u32TimeStamp = (UInt32)IPAddress.HostToNetworkOrder((UInt32)(DateTime.Now.ToUniversalTime() - m_utcLinuxEpoch).TotalSeconds);
+                m_head.u32TimeStamp = (UInt32)IPAddress.HostToNetworkOrder((Int32)(UInt32)(DateTime.Now.ToUniversalTime() - m_utcLinuxEpoch).TotalSeconds);
             }
             public UInt32 LoadSize
             {
@@ -2399,11 +2399,11 @@ namespace velteVia
                 {
                     nXDoubles = nXBytes >> 3;
                     // More than 1024 doubles, or no bytes at all, give an empty axis. Bytes beyond
-                    // a multiple of 8 would overflow the BlockCopy.
+                    // a multiple of 8 are not copied.
                     if (1024 >= nXDoubles)    // limiteted to 1k Doubles
                     {
                         x_axis_wz = new double[nXDoubles];
-                        Buffer.BlockCopy(buffer, offset, x_axis_wz, 0, nXBytes);
+                        Buffer.BlockCopy(buffer, offset, x_axis_wz, 0, nXDoubles << 3);
                         ReverseEndianessInPlace(ref x_axis_wz);
                         return;
                     }
