@@ -47,4 +47,25 @@ public class ArgosProtoTests
         Assert.True(info.HasWriteAccess);
         Assert.Equal(Proto.SensorTypes.SENSOR_DUAL_CO_CO2, info.SensorType);
     }
+
+    [Fact]
+    public void ParamWritesTakeBoxedDoubleBoolAndUnsignedValues()
+    {
+        byte[] req = Proto.BuildParamWriteRequest(false, "TRS_weight", typeof(double), 0.5, false);
+        Assert.Equal(4u, ReadBe(req, req.Length - 8));
+        Assert.Equal(0x3F000000u, ReadBe(req, req.Length - 4));
+        req = Proto.BuildParamWriteRequest(false, "Pressure_Manual", typeof(bool), true, false);
+        Assert.Equal(new byte[] { 0, 0, 0, 1, 1 }, req.Skip(req.Length - 5).ToArray());
+        req = Proto.BuildParamWriteRequest(false, "Production Time [s]", typeof(uint), 0xFFFFFFF0u, false);
+        Assert.Equal(0xFFFFFFF0u, ReadBe(req, req.Length - 4));
+    }
+
+    [Fact]
+    public void RawDeserializeReadsTheStructureAtTheOffset()
+    {
+        object value;
+        Assert.True(BufferTools.StructConversion.RawDeserialize(new byte[] { 9, 9, 1, 2, 3, 4, 9 }, 2, typeof(int), out value));
+        Assert.Equal(BitConverter.ToInt32(new byte[] { 1, 2, 3, 4 }, 0), (int)value);
+        Assert.False(BufferTools.StructConversion.RawDeserialize(new byte[] { 9, 9, 1, 2, 3 }, 2, typeof(int), out value));
+    }
 }

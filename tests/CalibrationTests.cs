@@ -52,4 +52,12 @@ public class CalibrationTests
             fx.Dev.ActiveCalibrationChannel = Proto.SensorChannels.SENSOR_CHANNEL_G1;
         }
     }
+
+    [Fact]
+    public void BeforeAnyInfoPacketTheChannelIsG1TheSensorUnknownAndNoCalibrationStarts()
+    {
+        Assert.Equal(Proto.SensorChannels.SENSOR_CHANNEL_G1, fx.ChannelBeforeInfo);
+        Assert.Equal(Proto.SensorTypes.SENSOR_SINGLE_unknown, fx.TypeBeforeInfo);
+        Assert.False(fx.CalibrationBeforeInfo);
+    }
 }

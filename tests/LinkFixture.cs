@@ -20,10 +20,18 @@ public class LinkFixture : IDisposable
     readonly List<string> m_lines = new List<string>();
     bool m_connected, m_linkLegacy;
     DateTime m_started;
+    // read before the stand-in runs, while no info packet has come
+    public readonly Proto.SensorTypes TypeBeforeInfo;
+    public readonly Proto.SensorChannels ChannelBeforeInfo;
+    public readonly bool CalibrationBeforeInfo;
 
     public LinkFixture()
     {
         Dev = new DeviceCommunication();
+        string gas1, gas2;
+        TypeBeforeInfo = Dev.GetSensorType(out gas1, out gas2);
+        ChannelBeforeInfo = Dev.ActiveCalibrationChannel;
+        CalibrationBeforeInfo = Dev.StartFactoryCalibration(500f, 25f, 1013f);
         Dev.RaiseConnectEvent += (s, a) => { m_connected = a.State; m_linkLegacy = false; };
         Dev.RaiseConnect2Event += (s, a) => { m_connected = a.State; m_linkLegacy = a.IsLegacy; };
     }

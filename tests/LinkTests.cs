@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Xunit;
 using velteVia;
@@ -52,5 +54,41 @@ public class LinkTests
         Assert.DoesNotContain(fx.Dev.GetActiveInterfaceList(), i => i.m_IpAddressV4 == "127.0.0.1");
         Assert.True(fx.Dev.SetEthernetDevice(link.m_Id));
         Assert.True(fx.Dev.GetActiveInterfaceList().Single(i => i.m_IpAddressV4 == "169.254.10.1").m_isSelected);
+
+        // an adapter with more than one address: one entry each
+        try
+        {
+            Ip("addr add 169.254.20.1/32 dev lo");
+            Ip("addr add 169.254.20.2/32 dev lo");
+            Assert.Equal(3, fx.Dev.GetActiveInterfaceList().Length);
+        }
+        finally
+        {
+            Ip("addr del 169.254.20.1/32 dev lo");
+            Ip("addr del 169.254.20.2/32 dev lo");
+        }
+    }
+
+    static void Ip(string args)
+    {
+        using (Process p = Process.Start(new ProcessStartInfo("ip", args) { UseShellExecute = false })) p.WaitForExit();
+    }
+
+    [Fact]
+    public void HostProgramEndsWithoutAnAnalyzer()
+    {
+        fx.StopStandIn();
+        var psi = new ProcessStartInfo("mono", LinkFixture.Built("001_velteVia/example", "velteViaExample.exe") + " 1");
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = true;
+        psi.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "host-example")).FullName + "/";
+        using (Process p = Process.Start(psi))
+        {
+            Assert.Contains("waiting for an analyzer", p.StandardOutput.ReadLine());
+            bool ended = p.WaitForExit(15000);
+            if (!ended) p.Kill();
+            Assert.True(ended);
+            Assert.Equal(0, p.ExitCode);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Xunit;
 using velteVia;
 using static velteVia.DeviceCommunication;
@@ -113,6 +114,11 @@ public class LiveDataTests
         {
             fx.Dev.AutosyncTime = false;
         }
+
+        // every request's header carries the host's clock in Unix seconds
+        byte[] head = new Proto.TFIO_Header(1, 2, false).GetNetworkBuffer();
+        double sent = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(head, 8));
+        Assert.InRange(sent - (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds, -5, 5);
     }
 
     [Fact]

@@ -40,7 +40,6 @@ class Program
         while (DateTime.Now < end) Thread.Sleep(100);
 
         s_dev.exitIPC();
-        Environment.Exit(0);
     }
 
     // ein Spektrum des Simulators: an den Analysator senden und das nächste mit den

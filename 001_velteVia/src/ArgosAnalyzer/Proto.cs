@@ -604,7 +604,7 @@ namespace ArgosAnalyzer
                 m_head.u32TokenNr = (uint)IPAddress.HostToNetworkOrder((int)tokennr);
                 m_head.u32Cookie = (uint)IPAddress.HostToNetworkOrder((int)cookie);
                 m_head.u32LoadSize = (uint)IPAddress.HostToNetworkOrder(0);
-                m_head.u32TimeStamp = (uint)IPAddress.HostToNetworkOrder((int)(DateTime.Now - new DateTime(1970, 1, 1)).TotalSeconds);
+                m_head.u32TimeStamp = (uint)IPAddress.HostToNetworkOrder((int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds);
             }
 
             public UInt32 LoadSize { get { return m_head.u32LoadSize; } }
@@ -672,9 +672,9 @@ namespace ArgosAnalyzer
                 byte[] buffer = null;
                 switch (ParamString)
                 {
-                    case "VT_R4": buffer = TFIO_Int32.IntoTFIO(TFIO_Float32.Length); buffer = buffer.Concat(TFIO_Float32.IntoTFIO((float)value)).ToArray(); break;
-                    case "VT_UI1": buffer = TFIO_Int32.IntoTFIO(TFIO_Int8.Length); buffer = buffer.Concat(TFIO_Int8.IntoTFIO((byte)value)).ToArray(); break;
-                    case "VT_UI4": buffer = TFIO_Int32.IntoTFIO(TFIO_Int32.Length); buffer = buffer.Concat(TFIO_Int32.IntoTFIO((int)value)).ToArray(); break;
+                    case "VT_R4": buffer = TFIO_Int32.IntoTFIO(TFIO_Float32.Length); buffer = buffer.Concat(TFIO_Float32.IntoTFIO(Convert.ToSingle(value))).ToArray(); break;
+                    case "VT_UI1": buffer = TFIO_Int32.IntoTFIO(TFIO_Int8.Length); buffer = buffer.Concat(TFIO_Int8.IntoTFIO(Convert.ToByte(value))).ToArray(); break;
+                    case "VT_UI4": buffer = TFIO_Int32.IntoTFIO(TFIO_Int32.Length); buffer = buffer.Concat(TFIO_Int32.IntoTFIO(unchecked((int)Convert.ToInt64(value)))).ToArray(); break;
                     case "varchar": buffer = TFIO_Int32.IntoTFIO(((string)value).Length); buffer = buffer.Concat(Encoding.ASCII.GetBytes((string)value)).ToArray(); break;
                 }
                 return buffer;

@@ -40,14 +40,14 @@ namespace BufferTools
         {
             int rawsize = Marshal.SizeOf(anytype);
             anyobject = null;
-            if (offset >= rawsize)
+            if (offset < 0)
                 return false;
-            if (rawsize > buffer.Length)
+            if (offset + rawsize > buffer.Length)
                 return false;
 
+            // the structure's bytes start at offset in the buffer
             IntPtr i = Marshal.AllocHGlobal(rawsize);            
-            IntPtr m = new IntPtr(i.ToInt64() + offset);
-            Marshal.Copy(buffer, 0, m, rawsize-offset);
+            Marshal.Copy(buffer, offset, i, rawsize);
             anyobject = Marshal.PtrToStructure(i, anytype);
             Marshal.FreeHGlobal(i);
             return true;

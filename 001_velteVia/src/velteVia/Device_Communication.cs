@@ -133,6 +133,8 @@ namespace velteVia
 
     public SensorChannels ActiveCalibrationChannel {
         get {
+            // before the first info packet the default channel G1 applies
+            if (null == m_targetInfo) return SensorChannels.SENSOR_CHANNEL_G1;
             return m_targetInfo.eActiveChannel;
         }
         set {
@@ -372,9 +374,9 @@ namespace velteVia
     {
         NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
 
-        // The array is sized for one address per adapter and trimmed afterwards. Every IPv4
-        // address becomes its own entry. The ID is compared before it is checked for emptiness, so
-        // an empty chosen ID selects nothing.
+        // The array is sized for one address per adapter, grows for an adapter with more, and is
+        // trimmed afterwards. Every IPv4 address becomes its own entry. The ID is compared before
+        // it is checked for emptiness, so an empty chosen ID selects nothing.
         TDLInterface[] if_list = new TDLInterface[adapters.Length];
         uint nInterfaceCount = 0;
         foreach (NetworkInterface adapter in adapters)
@@ -388,6 +390,7 @@ namespace velteVia
                     if (System.Net.IPAddress.IsLoopback(add.Address)) continue;
 
                     bool bSelected = (m_EthernetDeviceId == adapter.Id && "" != m_EthernetDeviceId);
+                    if (nInterfaceCount == if_list.Length) Array.Resize(ref if_list, if_list.Length + 1);
                     if_list[nInterfaceCount++] = new TDLInterface(adapter.Name, adapter.Id, adapter.OperationalStatus.Equals(OperationalStatus.Up), bSelected, add.Address.ToString());
                 }
             }
@@ -458,8 +461,10 @@ namespace velteVia
     public SensorTypes GetSensorType(out string gasname1, out string gasname2)
     {
         gasname2 = "none";
+        // before the first info packet the sensor type is unknown
+        SensorTypes sensorType = (null == m_targetInfo) ? SensorTypes.SENSOR_SINGLE_unknown : m_targetInfo.SensorType;
 
-        switch (m_targetInfo.SensorType)
+        switch (sensorType)
         {
             case SensorTypes.SENSOR_DUAL_CO_CO2: gasname1 = "CO2"; gasname2 = "CO"; break;
             case SensorTypes.SENSOR_DUAL_HCN_NH3: gasname1 = "HCN"; gasname2 = "NH3"; break;
@@ -494,7 +499,7 @@ namespace velteVia
 
         }
 
-        return m_targetInfo.SensorType;
+        return sensorType;
     }
 
     public bool GetTDLParam_long(string ParamName, out Int32 ParamValue)
@@ -955,6 +960,9 @@ namespace velteVia
 
         UInt32 cookie;
 
+        // without a device info packet there is no target to calibrate
+        if (null == m_targetInfo) return false;
+
         byte[] message = Proto.BuildFactCalRequest(m_IsLegacyConnect, gas_ppm, cal_temperature_c, cal_pressure_hPa,m_targetInfo, out cookie);
 
         // The calibration is started without waiting for a reply. Progress comes through the
@@ -969,6 +977,9 @@ namespace velteVia
 
         UInt32 cookie;
 
+        // without a device info packet there is no target to calibrate
+        if (null == m_targetInfo) return false;
+
         byte[] message = Proto.BuildProcCalRequest(m_IsLegacyConnect, adj_cal_select, gas_ppm, m_targetInfo, out cookie);
 
         return (m_detThread.EnqueuePacket(message));
@@ -979,6 +990,9 @@ namespace velteVia
     {
 
         UInt32 cookie;
+
+        // without a device info packet there is no target to calibrate
+        if (null == m_targetInfo) return false;
 
         byte[] message = Proto.BuildOnePointCalRequest(m_IsLegacyConnect, adj_cal_select, gas_ppm, cal_temperature_c, cal_pressure_hPa, cal_pathlen_cm, m_targetInfo, out cookie);
 
@@ -1897,16 +1911,20 @@ namespace velteVia
             {
                 m_RcvEvent.Reset();
 
-                while (0 < m_ReceiveElements.Count)
+                // the detection thread enqueues and clears concurrently
+                lock (m_ReceiveElements.SyncRoot)
                 {
-                    RcvQueueElement queued = (RcvQueueElement)m_ReceiveElements.Dequeue();
-                    // An error packet is queued with a null element, so a matching cookie can
-                    // still return true here with received_element == null. Every caller therefore
-                    // checks both the result and the element.
-                    if (queued.Cookie == cookie)
+                    while (0 < m_ReceiveElements.Count)
                     {
-                        received_element = queued.Element;
-                        return true;
+                        RcvQueueElement queued = (RcvQueueElement)m_ReceiveElements.Dequeue();
+                        // An error packet is queued with a null element, so a matching cookie can
+                        // still return true here with received_element == null. Every caller therefore
+                        // checks both the result and the element.
+                        if (queued.Cookie == cookie)
+                        {
+                            received_element = queued.Element;
+                            return true;
+                        }
                     }
                 }
             }
@@ -2018,6 +2036,8 @@ namespace velteVia
         // catch in ReceiveData.
         m_detThread = new DetectionThread(new ReceiveDataHandler(OnDataReceived), new ProbeDisconnectHandler(OnProbeDisconnect), new IsConnectedHandler(IsConnected));
         m_tSearch = new Thread(new ThreadStart(m_detThread.ThreadProcedure));
+        // a background thread does not keep the host's process alive
+        m_tSearch.IsBackground = true;
         m_tSearch.Start();
 
         m_proto = new Proto();
@@ -2104,7 +2124,7 @@ namespace velteVia
     {
         m_IsConnected = false;
         m_RcvEvent = new ManualResetEvent(false);
-        m_ReceiveElements = new Queue(50);
+        m_ReceiveElements = Queue.Synchronized(new Queue(50));
 
         // The placeholder endpoint never matches a real sender, so the first packet always creates
         // a new AnalyzerDevice.
@@ -2121,7 +2141,7 @@ namespace velteVia
     {
         m_IsConnected = false;
         m_RcvEvent = new ManualResetEvent(false);
-        m_ReceiveElements = new Queue(50);
+        m_ReceiveElements = Queue.Synchronized(new Queue(50));
        
         m_lastAnalyzer = new AnalyzerDevice(new IPEndPoint(0, 0), false, 0);
 
@@ -2477,9 +2497,8 @@ namespace velteVia
             for (int index = m_targetInfoList.Count - 1; index >= 0; index--)
             {
                 ts = nowTime.Subtract(((TFIO_InfoPacket)m_targetInfoList[index]).LastContact);
-                // TimeSpan.Seconds is only the seconds field (0–59), not the total. An entry is
-                // removed when that field is 10 or more.
-                if (ts.Seconds >= 10)
+                // An entry is removed after 10 s or more without contact.
+                if (ts.TotalSeconds >= 10)
                 {
                     m_targetInfoList.RemoveAt(index);
                 }
@@ -2511,7 +2530,7 @@ namespace velteVia
         private bool m_bRunning = true;
         private int m_State = 0;
 
-        private Queue m_ToSend = new Queue(50);
+        private Queue m_ToSend = Queue.Synchronized(new Queue(50));   // callers enqueue, the thread dequeues
 
         private Socket m_socket = null;
         private EndPoint m_remoteEP = null;
@@ -2585,7 +2604,7 @@ namespace velteVia
                 catch (Exception)
                 {
                     // close socket and return
-                    m_socket = null;
+                    closeSocket();
                     return false;
                 }
 
