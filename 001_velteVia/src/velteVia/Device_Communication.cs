@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Runtime.Remoting.Messaging;
 using System.Threading;
 using System.Collections;
+using System.Linq;
 using velteVia;
 using System.Diagnostics;
 using static velteVia.Proto;
@@ -504,8 +505,6 @@ namespace velteVia
 
     public bool GetTDLParam_long(string ParamName, out Int32 ParamValue)
     {
-        Type storageType = typeof(Int32);
-
         UInt32 cookie;
         bool answer = false;
         ReceiveElement received_element = null;
@@ -526,8 +525,6 @@ namespace velteVia
 
     public bool GetTDLParam_float(string ParamName, out float ParamValue)
     {
-        Type storageType = typeof(float);
-
         UInt32 cookie;
         bool answer = false;
         ReceiveElement received_element = null;
@@ -536,7 +533,7 @@ namespace velteVia
         answer = CollectAsyncData(message, cookie, out received_element);
         if (answer == true && received_element != null)
         {
-            ParamValue = (float)(float)(TFIO_Float32)((ReceiveParamResponse)received_element).Value;
+            ParamValue = (TFIO_Float32)((ReceiveParamResponse)received_element).Value;
             return true;
         }
         else
@@ -553,8 +550,6 @@ namespace velteVia
     }
     public bool GetTDLParam_bool(string ParamName, out bool ParamValue)
     {
-        Type storageType = typeof(byte);
-
         UInt32 cookie;
         bool answer = false;
         ReceiveElement received_element = null;
@@ -564,7 +559,7 @@ namespace velteVia
         if (answer == true && received_element != null)
         {
             // Any positive byte counts as true.
-            ParamValue = (0 < (int)(TFIO_Int8)((ReceiveParamResponse)received_element).Value) ? true : false;
+            ParamValue = 0 < (int)(TFIO_Int8)((ReceiveParamResponse)received_element).Value;
             return true;
         }
         else
@@ -673,7 +668,7 @@ namespace velteVia
     public bool GetDirectAnalogOutFeature(out bool hasAnalogOut)
     {
 
-        string PropName; PropName = "has_analog_out";
+        string PropName = "has_analog_out";
 
         UInt32 cookie;
         bool answer = false;
@@ -705,7 +700,7 @@ namespace velteVia
         answer = CollectAsyncData(message, cookie, out received_element);
         if (answer == true && received_element != null)
         {
-            bs_ratio = (float)(float)(TFIO_Float32)((ReceiveParamResponse)received_element).Value;
+            bs_ratio = (TFIO_Float32)((ReceiveParamResponse)received_element).Value;
             return true;
         }
         else
@@ -838,7 +833,7 @@ namespace velteVia
 
         if (SetTDLParam(message_set, message_get, cookies, out element))
         {
-            ParamValue = (float)(float)((TFIO_Float32)((ReceiveParamResponse)element).Value);
+            ParamValue = (TFIO_Float32)((ReceiveParamResponse)element).Value;
             return true;
         }
         else
@@ -888,7 +883,7 @@ namespace velteVia
 
         if (SetTDLParam(message_set, message_get, cookies, out element))
         {
-            ParamValue = (0 < (int)(TFIO_Int8)((ReceiveParamResponse)element).Value) ? true : false;
+            ParamValue = 0 < (int)(TFIO_Int8)((ReceiveParamResponse)element).Value;
             return true;
         }
         else
@@ -1031,7 +1026,7 @@ namespace velteVia
         bool answer = false;
         // mm is converted to cm for the device, and the confirmed value is converted back. For
         // example, 250 mm is sent as 25.0 cm. On failure the -17 sentinel comes back as -170 mm.
-        float value = (float)pathlength_mm / 10.0f;
+        float value = pathlength_mm / 10.0f;
 
         string PropName;
 
@@ -1188,7 +1183,7 @@ namespace velteVia
         // cannot keep a dead connection alive. Ten seconds without contact drops the connection.
         TimeSpan ts = DateTime.Now - m_targetLastContact;
 
-        if ((10 <= ts.TotalSeconds) || (0 > ts.TotalSeconds)) // changed nach jahreswechsel in norwegen
+        if ((TIMEOUT_MAX_SECONDS_CONNECT <= ts.TotalSeconds) || (0 > ts.TotalSeconds)) // changed nach jahreswechsel in norwegen
         {
             SetConnectionState(false, false);
             // Stale entries are removed from the target list at the same moment, so it does not
@@ -1424,12 +1419,7 @@ namespace velteVia
         case PacketTypes.FIO_PACKET_TYPE_DELIVER_DATA:
                 TFIO_DataPacket dataPacket = new TFIO_DataPacket(ref buffer, TFIO_Header.Length);
 
-                // The counter is only advanced when the remote side has created it, so raw data
-                // still flows without a remote client.
-                if(clsRemote.s_AftData.m_RawDataCounter != null)
-                {
-                    clsRemote.s_AftData.m_RawDataCounter++;
-                }
+                clsRemote.s_AftData.m_RawDataCounter++;
 
                 
 
@@ -1605,7 +1595,7 @@ namespace velteVia
 
                         // The legacy flag comes from the received header, since m_IsLegacyConnect
                         // is not set until REQUEST_DATA_ACK triggers SetConnectionState.
-                        bool send_data_request_info_ok = m_detThread.EnqueuePacket(Proto.BuildDataRequest(header.IsLegacy()), fromEP, true);
+                        m_detThread.EnqueuePacket(Proto.BuildDataRequest(header.IsLegacy()), fromEP, true);
                     }
                     break;
                 }
@@ -1619,7 +1609,7 @@ namespace velteVia
                         info.eActiveChannel = m_targetInfo.eActiveChannel;
                         m_targetInfo = info;
 
-                        bool send_data_request_info_ok = m_detThread.EnqueuePacket(Proto.BuildDataRequest(m_IsLegacyConnect), fromEP);
+                        m_detThread.EnqueuePacket(Proto.BuildDataRequest(m_IsLegacyConnect), fromEP);
                     }
                     else
                     {
@@ -1652,13 +1642,13 @@ namespace velteVia
             #region FIO_PACKET_TYPE_READ_AXIS_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_READ_AXIS_RESPONSE:
 
-                TFIO_FittAxisPacket resp1 = new TFIO_FittAxisPacket(ref buffer, TFIO_Header.Length);
+                TFIO_FittAxisPacket readAxis = new TFIO_FittAxisPacket(ref buffer, TFIO_Header.Length);
 
-                ReceiveElement element1 = new ReceiveFittAxis(resp1.m_nAxisType, resp1.m_nParamNr, resp1.m_fPolynomData);
+                ReceiveElement readAxisElement = new ReceiveFittAxis(readAxis.m_nAxisType, readAxis.m_nParamNr, readAxis.m_fPolynomData);
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element1, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(readAxisElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1667,13 +1657,13 @@ namespace velteVia
             #region FIO_PACKET_TYPE_UPDATE_AXIS_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_UPDATE_AXIS_RESPONSE:
 
-                TFIO_FittAxisPacket resp2 = new TFIO_FittAxisPacket(ref buffer, TFIO_Header.Length);
+                TFIO_FittAxisPacket updatedAxis = new TFIO_FittAxisPacket(ref buffer, TFIO_Header.Length);
 
-                ReceiveElement element2 = new ReceiveFittAxis(resp2.m_nAxisType, resp2.m_nParamNr, resp2.m_fPolynomData);
+                ReceiveElement updatedAxisElement = new ReceiveFittAxis(updatedAxis.m_nAxisType, updatedAxis.m_nParamNr, updatedAxis.m_fPolynomData);
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element2, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(updatedAxisElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1682,13 +1672,13 @@ namespace velteVia
             #region FIO_PACKET_TYPE_READ_ISM_DATA_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_READ_ISM_DATA_RESPONSE:
 
-                TFIO_ISM_Packet resp3 = new TFIO_ISM_Packet(ref buffer, TFIO_Header.Length);
+                TFIO_ISM_Packet ism = new TFIO_ISM_Packet(ref buffer, TFIO_Header.Length);
 
-                ReceiveElement element3 = new ReceiveISMData(resp3.m_serial, resp3.m_serial_shaft, resp3.m_article, resp3.m_ordernr, resp3.IsNew(), resp3.ProductionState());
+                ReceiveElement ismElement = new ReceiveISMData(ism.m_serial, ism.m_serial_shaft, ism.m_article, ism.m_ordernr, ism.IsNew(), ism.ProductionState());
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element3, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(ismElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1697,13 +1687,13 @@ namespace velteVia
             #region FIO_PACKET_TYPE_READ_EXT_MAP_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_READ_EXT_MAP_RESPONSE:
 
-                TFIO_ExtMap_Packet resp4 = new TFIO_ExtMap_Packet(ref buffer, TFIO_Header.Length);
+                TFIO_ExtMap_Packet extMap = new TFIO_ExtMap_Packet(ref buffer, TFIO_Header.Length);
 
-                ReceiveElement element4 = new ReceiveExtMapData(resp4.m_P_select, resp4.m_T_select, resp4.m_Values);
+                ReceiveElement extMapElement = new ReceiveExtMapData(extMap.m_P_select, extMap.m_T_select, extMap.m_Values);
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element4, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(extMapElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1722,8 +1712,8 @@ namespace velteVia
 
                         if (m_AsyncReceiverActive)
                         {
-                            ReceiveElement element5 = new ReceiveParamResponse(resp.ParamName, resp.ReadObject);
-                            m_ReceiveElements.Enqueue(new RcvQueueElement(element5, header.Cookie));
+                            ReceiveElement paramElement = new ReceiveParamResponse(resp.ParamName, resp.ReadObject);
+                            m_ReceiveElements.Enqueue(new RcvQueueElement(paramElement, header.Cookie));
                             m_RcvEvent.Set();
                         }
                     }
@@ -1738,12 +1728,12 @@ namespace velteVia
                     // Every read response refreshes the cached configuration, whether or not a
                     // request is waiting. This is how the background reads started by
                     // ReadParamList fill m_Config.
-                    bool knownConfID = m_Config.UpdateReading(resp.ParamName, resp.ReadObject);
+                    m_Config.UpdateReading(resp.ParamName, resp.ReadObject);
 
                     if (m_AsyncReceiverActive)
                     {
-                        ReceiveElement element5 = new ReceiveParamResponse(resp.ParamName, resp.ReadObject);
-                        m_ReceiveElements.Enqueue(new RcvQueueElement(element5, header.Cookie));
+                        ReceiveElement paramElement = new ReceiveParamResponse(resp.ParamName, resp.ReadObject);
+                        m_ReceiveElements.Enqueue(new RcvQueueElement(paramElement, header.Cookie));
                         m_RcvEvent.Set();
                     }
                 }
@@ -1756,13 +1746,13 @@ namespace velteVia
             #region FIO_PACKET_TYPE_READ_CAL_HIST_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_READ_CAL_HIST_RESPONSE:
 
-                TFIO_CalHist_Packet resp5 = new TFIO_CalHist_Packet(ref buffer, TFIO_Header.Length);
+                TFIO_CalHist_Packet calHist = new TFIO_CalHist_Packet(ref buffer, TFIO_Header.Length);
 
-                ReceiveElement element6 = new ReceiveCalHistData(resp5.m_history);
+                ReceiveElement calHistElement = new ReceiveCalHistData(calHist.m_history);
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element6, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(calHistElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1771,17 +1761,17 @@ namespace velteVia
             #region FIO_PACKET_TYPE_AFT_READ_SPECTRUM_RESPONSE
             case PacketTypes.FIO_PACKET_TYPE_AFT_READ_SPECTRUM_RESPONSE:
 
-                TFIO_AFT_ReadResponse resp6 = new TFIO_AFT_ReadResponse(ref buffer, TFIO_Header.Length);
+                TFIO_AFT_ReadResponse aftResponse = new TFIO_AFT_ReadResponse(ref buffer, TFIO_Header.Length);
 
                 // The axis information is also mirrored into the shared remote data whether or not
                 // a request is waiting, so the remote client always sees the latest axis.
-                clsRemote.s_AftData.m_targetinfo = new TTargetInfo(resp6.u32VectorSampleNr, resp6.f64VectorStartWZ, resp6.f64VectorEndWZ, resp6.bAxisIsValid, resp6.x_axis_wz, m_targetInfo.SensorType);
+                clsRemote.s_AftData.m_targetinfo = new TTargetInfo(aftResponse.u32VectorSampleNr, aftResponse.f64VectorStartWZ, aftResponse.f64VectorEndWZ, aftResponse.bAxisIsValid, aftResponse.x_axis_wz, m_targetInfo.SensorType);
 
-                ReceiveElement element7 = new ReceiveAftReadResponse(resp6.u32AFT_Version, resp6.u32VectorSampleNr, resp6.f64VectorStartWZ, resp6.f64VectorEndWZ, resp6.bAxisIsValid, resp6.x_axis_wz);
+                ReceiveElement aftElement = new ReceiveAftReadResponse(aftResponse.u32AFT_Version, aftResponse.u32VectorSampleNr, aftResponse.f64VectorStartWZ, aftResponse.f64VectorEndWZ, aftResponse.bAxisIsValid, aftResponse.x_axis_wz);
 
                 if (m_AsyncReceiverActive)
                 {
-                    m_ReceiveElements.Enqueue(new RcvQueueElement(element7, header.Cookie));
+                    m_ReceiveElements.Enqueue(new RcvQueueElement(aftElement, header.Cookie));
                     m_RcvEvent.Set();
                 }
 
@@ -1790,7 +1780,7 @@ namespace velteVia
             #region FIO_PACKET_TYPE_ERROR
             case PacketTypes.FIO_PACKET_TYPE_ERROR:
 
-                TFIO_ErrorPacket resp7 = new TFIO_ErrorPacket(ref buffer, TFIO_Header.Length);
+                TFIO_ErrorPacket errorPacket = new TFIO_ErrorPacket(ref buffer, TFIO_Header.Length);
 
                 if (m_AsyncReceiverActive)
                 {
@@ -1822,14 +1812,13 @@ namespace velteVia
        
         foreach (String ID in ParamList)
         {
-            DateTime now = DateTime.Now;
             cIdIndex++;
 
             UInt32 cookie;
 
             byte[] message = Proto.BuildParamReadRequest(m_IsLegacyConnect, ID, TypeList[cIdIndex], out cookie);
 
-            bool enqueueOk = m_detThread.EnqueuePacket(message);
+            m_detThread.EnqueuePacket(message);
         }
     }
 
@@ -1976,7 +1965,7 @@ namespace velteVia
 
 
             m_IsConnected = false;
-            m_target_UTC_timestamp = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); ;
+            m_target_UTC_timestamp = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 
             // check the preselected address variables
@@ -1998,7 +1987,7 @@ namespace velteVia
                 }
                 else
                 {
-                    m_target = new IPEndPoint(m_ipPreselectedAddress, 8313);
+                    m_target = new IPEndPoint(m_ipPreselectedAddress, Proto.targetPort);
                 }
             }
 
@@ -2407,33 +2396,33 @@ namespace velteVia
             switch (ConfID)
             {
                 case "Temperatur [C]":
-                    m_Temperature = (double)((double)((TFIO_Float32)reading));
+                    m_Temperature = (TFIO_Float32)reading;
                     m_valid = true;
                     break;
 
                 case "Druck [mBar]":
-                    m_Pressure = (double)((double)((TFIO_Float32)reading));
+                    m_Pressure = (TFIO_Float32)reading;
                     m_valid = true;
                     break;
 
                 case "O-Laenge [cm]":
-                    m_PathLength = (double)((double)((TFIO_Float32)reading));
+                    m_PathLength = (TFIO_Float32)reading;
                     break;
 
                 case "temp@4mA":
-                    m_Temp4mA = (double)((double)((TFIO_Float32)reading));
+                    m_Temp4mA = (TFIO_Float32)reading;
                     break;
 
                 case "temp@20mA":
-                    m_Temp20mA = (double)((double)((TFIO_Float32)reading));
+                    m_Temp20mA = (TFIO_Float32)reading;
                     break;
 
                 case "mbar@4mA":
-                    m_Pressure4mA = (double)((double)((TFIO_Float32)reading));
+                    m_Pressure4mA = (TFIO_Float32)reading;
                     break;
 
                 case "mbar@20mA":
-                    m_Pressure20mA = (double)((double)((TFIO_Float32)reading));
+                    m_Pressure20mA = (TFIO_Float32)reading;
                     m_valid = true;
                     break;
 
@@ -2441,12 +2430,12 @@ namespace velteVia
                     // A set manual flag means a fixed value, and a cleared flag means the gauge
                     // reading.
                     bool bPresSelect = (bool)((TFIO_Int8)reading);
-                    m_PressureSelector = (selector)((bPresSelect) ? (selector.isfixed) : (selector.isgauge));
+                    m_PressureSelector = (bPresSelect) ? (selector.isfixed) : (selector.isgauge);
                     break;
 
                 case "Temperature_Manual":
                     bool bTempSelect = (bool)((TFIO_Int8)reading);
-                    m_TemperatureSelector = (selector)((bTempSelect) ? (selector.isfixed) : (selector.isgauge));
+                    m_TemperatureSelector = (bTempSelect) ? (selector.isfixed) : (selector.isgauge);
                     break;
 
                 default:
@@ -2636,14 +2625,7 @@ namespace velteVia
         }
 
         public bool EnqueuePacket(byte[] message, bool force) { return EnqueuePacket(message, null, force); }
-        public bool EnqueuePacket(byte[] message) {
-            // These header words are decoded big-endian from bytes 0–7, and the cookie is expected
-            // at bytes 4–7.
-            UInt32 acktype = (((UInt32)message[0]) << 24) + (((UInt32)message[1]) << 16) + (((UInt32)message[2]) << 8) + message[3];
-            UInt32 cookie = (((UInt32)message[4]) << 24) + (((UInt32)message[5]) << 16) + (((UInt32)message[6]) << 8) + message[7];
-            
-            return EnqueuePacket(message, null, false); 
-        }
+        public bool EnqueuePacket(byte[] message) { return EnqueuePacket(message, null, false); }
         public bool EnqueuePacket(byte[] message, IPEndPoint remoteEP) { return EnqueuePacket(message, remoteEP, false); }
         public bool EnqueuePacket(byte[] message, IPEndPoint remoteEP, bool force)
         {
@@ -2670,7 +2652,7 @@ namespace velteVia
             DateTime now = DateTime.Now;
             // Broadcasts are limited to about one per second. A negative span resets the timer so
             // that a clock set backwards does not stop the broadcasts.
-            if (((now - m_lastDT).TotalSeconds > 1.0345) ||
+            if (((now - m_lastDT).TotalSeconds > BROADCAST_INTERVAL) ||
                  (now - m_lastDT).TotalSeconds < 0)      // 24 hor adjustment nach jahreswechsel in norwegen
             {
                 u_BraodcastID++;
@@ -2681,7 +2663,7 @@ namespace velteVia
                 // every request takes a fresh cookie. Time information is added only while
                 // connected and only when sync is enabled.
                 TFIO_RequestInfo select = new TFIO_RequestInfo(0 < (u_BraodcastID & 0x01), Proto.GetNextCookie(), add_time_info);
-                BroadcastDataDirect(select.GetNetworkBuffer(), 8313);
+                BroadcastDataDirect(select.GetNetworkBuffer(), Proto.targetPort);
             }
         }
 
@@ -2776,7 +2758,7 @@ namespace velteVia
 
                 tempSocket.Bind(new IPEndPoint(activeAddress, LocalPort));
 
-                int r2 = tempSocket.SendTo(message, new IPEndPoint(IPAddress.Broadcast, (int)targetPort));
+                tempSocket.SendTo(message, new IPEndPoint(IPAddress.Broadcast, targetPort));
             }
             catch (SocketException)
             {
@@ -2792,10 +2774,9 @@ namespace velteVia
         {
             // Direct broadcasts go to the limited broadcast address over the main socket. Which
             // interface carries them depends on the bind address from initSocket.
-            IPAddress activeAddress = IPAddress.Parse("255.255.255.255");
             try
             {
-                int r = m_socket.SendTo(message, new IPEndPoint(activeAddress, (int)targetPort));
+                m_socket.SendTo(message, new IPEndPoint(IPAddress.Broadcast, targetPort));
             }
             catch (SocketException)
             {
@@ -2823,7 +2804,6 @@ namespace velteVia
         private bool ReceiveData()
         {
             int nBytesReceived;
-            int nBytesLastPoll = 0;
             int nBytesConsumed;
 
             // A zero-timeout poll lets the loop return at once when nothing is waiting. If no data
@@ -2845,14 +2825,13 @@ namespace velteVia
                             // Only the received bytes are copied into a new array, because the
                             // receive buffer is reused for the next datagram while handlers may
                             // keep the packet.
-                            nBytesConsumed = fnOnDataReceived(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(m_receiveBuffer, nBytesReceived)), (IPEndPoint)m_remoteEP);
+                            nBytesConsumed = fnOnDataReceived(m_receiveBuffer.Take(nBytesReceived).ToArray(), (IPEndPoint)m_remoteEP);
                         }
                         catch (Exception)
                         {
                             // packet could not be parsed: discard it like any other ignored packet
                             nBytesConsumed = -1;
                         }
-                        nBytesLastPoll++;
 
                         // Reading goes on only while packets are consumed and nothing is waiting
                         // to be sent. A send request or an ignored packet returns false to the
@@ -2880,7 +2859,7 @@ namespace velteVia
                         bMoreData = false;
                         break;
                     }
-                };
+                }
             }
             else
             {
@@ -2903,7 +2882,7 @@ namespace velteVia
 
         public void ThreadProcedure()
         {
-            bool m_bIsSocketTrusted = false;
+            bool bIsSocketTrusted = false;
             IPAddress address = IPAddress.None;
 
             try
@@ -2912,10 +2891,10 @@ namespace velteVia
                 {
 
                     // Until a socket can be opened, the loop retries once a second.
-                    if (!m_bIsSocketTrusted)
-                        m_bIsSocketTrusted = initSocket(ref address);
+                    if (!bIsSocketTrusted)
+                        bIsSocketTrusted = initSocket(ref address);
 
-                    if (!m_bIsSocketTrusted)
+                    if (!bIsSocketTrusted)
                     {
                         Thread.Sleep(1000);
                         continue;
@@ -2942,7 +2921,7 @@ namespace velteVia
                             {
 
 
-                                bool bSend = SendData(sndmsg.message, sndmsg.remoteEP);
+                                SendData(sndmsg.message, sndmsg.remoteEP);
 
                                 // A successful pass through the send loop marks the chosen
                                 // interface as the active one for getActiveIPAddress.
@@ -2956,7 +2935,7 @@ namespace velteVia
                     // handle recieve requests
 
                     if (ReceiveData())
-                        m_bIsSocketTrusted = initSocket(ref address);
+                        bIsSocketTrusted = initSocket(ref address);
 
                 }
             }
@@ -2964,9 +2943,6 @@ namespace velteVia
             {
                 // An abort is absorbed so that the thread ends normally.
                 Thread.ResetAbort();
-            }
-            finally
-            {
             }
         }
 
