@@ -71,7 +71,7 @@ namespace velteVia
             // shorter than the target announced. The offset still advances only over the elements
             // that were read.
             elements = BoundedCount(buffer, offset, elements, TFIO_Float64.Length);
-            double[] theDouble = new double[(int)elements];
+            double[] theDouble = new double[elements];
             for (int ii = 0; ii < elements; ii++, offset = offset + TFIO_Float64.Length)
             {
                 theDouble[ii] = new TFIO_Float64(ref buffer, offset);
@@ -84,7 +84,7 @@ namespace velteVia
             // The same clamping as for doubles. Callers that need the full announced length must
             // compare the returned array's Length with that count themselves.
             elements = BoundedCount(buffer, offset, elements, 4);
-            float[] theFloat = new float[(int)elements];
+            float[] theFloat = new float[elements];
             for (int ii = 0; ii < elements; ii++, offset = offset + 4)
             {
                 theFloat[ii] = new TFIO_Float32(ref buffer, offset);
@@ -94,7 +94,7 @@ namespace velteVia
         private static int[] FetchInt32FromBuffer(ref byte[] buffer, ref int offset, int elements)
         {
             elements = BoundedCount(buffer, offset, elements, 4);
-            int[] theInt32 = new int[(int)elements];
+            int[] theInt32 = new int[elements];
             for (int ii = 0; ii < elements; ii++, offset = offset + 4)
             {
                 theInt32[ii] = new TFIO_Int32(ref buffer, offset);
@@ -167,7 +167,7 @@ namespace velteVia
         {
             cookie = GetNextCookie();
             // The parameter count is taken from fData.Length, so every element of fData is sent.
-            TFIO_FittAxisPacket fap = new TFIO_FittAxisPacket(nType, (Int64)fData.Length, fData, cookie);
+            TFIO_FittAxisPacket fap = new TFIO_FittAxisPacket(nType, fData.Length, fData, cookie);
             return fap.GetNetworkBuffer();
         }
         static public byte[] BuildParamReadRequest(bool isLegacy, string ParamName, string TypeString, out uint cookie)
@@ -476,11 +476,11 @@ namespace velteVia
             }
             static public implicit operator Int32(TFIO_Int8 fio_int)
             {
-                return (Int32)fio_int.value;
+                return fio_int.value;
             }
             static public implicit operator UInt32(TFIO_Int8 fio_int)
             {
-                return (UInt32)fio_int.value;
+                return fio_int.value;
             }
 
         }
@@ -840,7 +840,7 @@ namespace velteVia
             {
                 get
                 {
-                    return m_utcLinuxEpoch.AddSeconds((double)m_head.u32TimeStamp).ToUniversalTime();
+                    return m_utcLinuxEpoch.AddSeconds(m_head.u32TimeStamp).ToUniversalTime();
                 }
             }
             /// <summary>
@@ -1936,7 +1936,7 @@ namespace velteVia
             }
             public int analysis_mode
             {
-                get { return (int)m_preface_int[(int)indices_int.analysis_mode]; }
+                get { return m_preface_int[(int)indices_int.analysis_mode]; }
             }
             public double gas2_ppm
             {
@@ -2445,8 +2445,8 @@ namespace velteVia
 
                 m_dblBuffer = new byte[(nVectorSize) * TFIO_Int64.Length];
 
-                m_buffer = TFIO_Int32.IntoTFIO((Int32)e_gas_mode);
-                m_buffer = m_buffer.Concat(TFIO_Int32.IntoTFIO(x_offset)).Concat(TFIO_Int32.IntoTFIO(y_offset)).Concat(TFIO_Int32.IntoTFIO((Int32)nVectorSize)).ToArray<byte>();
+                m_buffer = TFIO_Int32.IntoTFIO(e_gas_mode);
+                m_buffer = m_buffer.Concat(TFIO_Int32.IntoTFIO(x_offset)).Concat(TFIO_Int32.IntoTFIO(y_offset)).Concat(TFIO_Int32.IntoTFIO(nVectorSize)).ToArray<byte>();
                 m_buffer = m_buffer.Concat(TFIO_Float64.IntoTFIO(fPress_mBar)).ToArray<byte>();
                 m_buffer = m_buffer.Concat(TFIO_Float64.IntoTFIO(fTemp_degC)).ToArray<byte>();
                 m_buffer = m_buffer.Concat(TFIO_Float64.IntoTFIO(fOPL_cm)).ToArray<byte>();
