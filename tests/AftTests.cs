@@ -7,7 +7,7 @@ using velteVia;
 using SimHitran_IPC;
 using static velteVia.DeviceCommunication;
 
-// jobs 10, 11 and 12: AFT spectra between the simulator's client, the IPC server and the analyzer
+// AFT spectra between the simulator's client, the IPC server and the analyzer
 [Collection("link")]
 public class AftTests
 {

@@ -4,7 +4,7 @@ using Xunit;
 using velteVia;
 using static velteVia.DeviceCommunication;
 
-// job 7: calibration
+// Calibration
 [Collection("link")]
 public class CalibrationTests
 {

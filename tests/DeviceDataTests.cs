@@ -1,7 +1,7 @@
 using Xunit;
 using velteVia;
 
-// jobs 5, 6 and 8: ISM production data, external mapping, fit axis
+// ISM production data, external mapping, fit axis
 [Collection("link")]
 public class DeviceDataTests
 {

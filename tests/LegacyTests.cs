@@ -2,7 +2,7 @@ using Xunit;
 using velteVia;
 using static velteVia.DeviceCommunication;
 
-// job 3: legacy analyzers
+// Legacy analyzers
 [Collection("link")]
 public class LegacyTests
 {

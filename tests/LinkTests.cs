@@ -6,7 +6,7 @@ using Xunit;
 using velteVia;
 using static velteVia.DeviceCommunication;
 
-// job 1: find and connect to an analyzer
+// Find and connect to an analyzer
 [Collection("link")]
 public class LinkTests
 {

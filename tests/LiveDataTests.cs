@@ -4,7 +4,7 @@ using Xunit;
 using velteVia;
 using static velteVia.DeviceCommunication;
 
-// job 2: live data from the connected analyzer
+// Live data from the connected analyzer
 [Collection("link")]
 public class LiveDataTests
 {

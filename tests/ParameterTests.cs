@@ -3,7 +3,7 @@ using System.Globalization;
 using Xunit;
 using velteVia;
 
-// job 4: device parameters
+// Device parameters
 [Collection("link")]
 public class ParameterTests
 {

@@ -1,7 +1,7 @@
 using Xunit;
 using velteVia;
 
-// job 9: sensor information
+// Sensor information
 [Collection("link")]
 public class SensorInfoTests
 {

@@ -32,8 +32,8 @@ namespace SimHitran_IPC
     public class clsIPC
     {       
         // we need to have a IPC channel object persistent at our side
-        // this is the icp channel wich is to be connected to the host software
-        private IpcChannel m_icpCh;
+        // this is the ipc channel wich is to be connected to the host software
+        private IpcChannel m_ipcCh;
         
         private const string STR_IPC_BASE = "AftMtControl"; // channel is named "'AftMtControl/m_clsRemote'"
 
@@ -155,7 +155,7 @@ namespace SimHitran_IPC
             // lands in the -3 branch.
             try
             {
-                // m_icpCh is our IPC channel between our software and the control software indeed, that's
+                // m_ipcCh is our IPC channel between our software and the control software indeed, that's
                 // what we are doing here...We opening an IPC channel with the appropriate name. 
                 // Interesting is, that the actual channel is instantiated at our side, so further calls / modifications
                 // at our side do not affect the main software at all. Our own channel allows a p2p comm with 
@@ -163,9 +163,9 @@ namespace SimHitran_IPC
                               
 
                 //open IPC channel 
-                m_icpCh = new IpcChannel("AFT_SimHitran_TDLControl");
+                m_ipcCh = new IpcChannel("AFT_SimHitran_TDLControl");
                 // register channel with ChannelServices
-                ChannelServices.RegisterChannel(m_icpCh, false);
+                ChannelServices.RegisterChannel(m_ipcCh, false);
 
                 // tell the IPC chanel where to comm to defined by the Control software side..
                 // e.g. ipc://port_name/object_URI.
@@ -215,8 +215,8 @@ namespace SimHitran_IPC
                         m_CallBack = null;
 
                         // remove the channel, also when the host is gone and the call above threw
-                        ChannelServices.UnregisterChannel(m_icpCh);
-                        m_icpCh = null;
+                        ChannelServices.UnregisterChannel(m_ipcCh);
+                        m_ipcCh = null;
                     }
                 }
                 catch (Exception)
