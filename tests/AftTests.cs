@@ -17,7 +17,7 @@ public class AftTests
     // the simulator's example as a child process: an IpcChannel registers once per process
     static string RunSimulator(string tempDir = null)
     {
-        var psi = new ProcessStartInfo("mono", LinkFixture.Built("002_SimHitranIPC/example", "SimHitranExample.exe"));
+        var psi = new ProcessStartInfo("mono", LinkFixture.Built("examples/SimHitranExample", "SimHitranExample.exe"));
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         if (tempDir != null) psi.EnvironmentVariables["TMPDIR"] = tempDir;

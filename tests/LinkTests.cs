@@ -78,7 +78,7 @@ public class LinkTests
     public void HostProgramEndsWithoutAnAnalyzer()
     {
         fx.StopStandIn();
-        var psi = new ProcessStartInfo("mono", LinkFixture.Built("001_velteVia/example", "velteViaExample.exe") + " 1");
+        var psi = new ProcessStartInfo("mono", LinkFixture.Built("examples/velteViaExample", "velteViaExample.exe") + " 1");
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
         psi.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "host-example")).FullName + "/";
