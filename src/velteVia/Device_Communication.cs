@@ -2525,8 +2525,8 @@ namespace velteVia
         private EndPoint m_remoteEP = null;
         private byte[] m_receiveBuffer = null;
 
-        // internal unique broadcast ID's to prevent fooling the devices with old boradcast packets
-        private UInt32 u_BraodcastID = 0;
+        // internal unique broadcast ID's to prevent fooling the devices with old broadcast packets
+        private UInt32 u_BroadcastID = 0;
 
         public bool m_bSyncTimeInfo = false;
 
@@ -2655,14 +2655,14 @@ namespace velteVia
             if (((now - m_lastDT).TotalSeconds > BROADCAST_INTERVAL) ||
                  (now - m_lastDT).TotalSeconds < 0)      // 24 hor adjustment nach jahreswechsel in norwegen
             {
-                u_BraodcastID++;
+                u_BroadcastID++;
                 m_lastDT = now;
 
                 bool add_time_info = (m_bSyncTimeInfo && 0 < m_State);
                 // The low bit of the running broadcast ID alternates the flag in each request, and
                 // every request takes a fresh cookie. Time information is added only while
                 // connected and only when sync is enabled.
-                TFIO_RequestInfo select = new TFIO_RequestInfo(0 < (u_BraodcastID & 0x01), Proto.GetNextCookie(), add_time_info);
+                TFIO_RequestInfo select = new TFIO_RequestInfo(0 < (u_BroadcastID & 0x01), Proto.GetNextCookie(), add_time_info);
                 BroadcastDataDirect(select.GetNetworkBuffer(), Proto.targetPort);
             }
         }
